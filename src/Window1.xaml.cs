@@ -171,7 +171,7 @@ namespace SimpleSlideShow
                                 if (IsValidImage(file.FullName))
                                 {
                                     // Copy it quickly, to avoid hanging the app
-                                    File.Copy(file.FullName, TempDir + file.Name);
+                                    File.Copy(file.FullName, TempDir + file.Name, true);
 
                                     ImageList.Add(TempDir + file.Name);
                                 }
@@ -217,11 +217,11 @@ namespace SimpleSlideShow
 
         private bool IsValidImage(string filename)
         {
-            // Only NotSupportedException marks a file as invalid; any other exception from the
-            // constructor propagates to the caller.
+            // Any exception from the constructor (unsupported, corrupt or unreadable file) marks
+            // the file as invalid.
             try
             { BitmapImage bi = new BitmapImage(new Uri(filename)); }
-            catch (NotSupportedException e)
+            catch (Exception e)
             { return false; }
 
             return true;
@@ -229,7 +229,7 @@ namespace SimpleSlideShow
 
         /// <summary>
         /// The timer starts paused (due time Infinite) and LoadImages starts it only once the list
-        /// has at least one image; with an empty list onTimer would index an empty list.
+        /// has at least one image; with an empty list onTimer has nothing to show.
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
@@ -245,17 +245,22 @@ namespace SimpleSlideShow
         /// </summary>
         private void onTimer(Object state)
         {
-            // The list may have been replaced by a shorter one
-            if (idx >= ImageList.Count)
+            // The list may have been replaced by a shorter one, or by an empty one still being filled
+            List<string> list = ImageList;
+            if (list.Count == 0)
+            {
+                return;
+            }
+            if (idx >= list.Count)
             {
                 idx = 0;
             }
             // Example with 3 images and idx 2: image 2 is shown and idx wraps to 0, so the next
             // tick shows image 0.
-            string s = ImageList[idx];
+            string s = list[idx];
             // Increment index for next time
             idx++;
-            if (idx == ImageList.Count)
+            if (idx == list.Count)
             {
                 idx = 0;
             }
