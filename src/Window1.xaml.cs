@@ -121,7 +121,7 @@ namespace SimpleSlideShow
             SetLoadingTextVisibility(Visibility.Visible);
 
             //  Change Timer so we don't display another image
-            timer.Change(-1, 10000);
+            timer.Change(Timeout.Infinite, 10000);
 
             ImageList = new List<string>();
 
