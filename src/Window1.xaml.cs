@@ -220,7 +220,7 @@ namespace SimpleSlideShow
             // Any exception from the constructor (unsupported, corrupt or unreadable file) marks
             // the file as invalid.
             try
-            { BitmapImage bi = new BitmapImage(new Uri(filename)); }
+            { new BitmapImage(new Uri(filename)); }
             catch (Exception e)
             { return false; }
 
