@@ -307,8 +307,8 @@ namespace SimpleSlideShow
                     useTop = true;
                     // Here the new picture sits in MyImage2 underneath, and fading MyImage1 out
                     // from 1 to 0 reveals it.
-                    DoubleAnimation daIn = new DoubleAnimation(1.0, 0, new Duration(new TimeSpan(0, 0, 2)));
-                    MyImage1.BeginAnimation(UIElement.OpacityProperty, daIn);
+                    DoubleAnimation daOut = new DoubleAnimation(1.0, 0, new Duration(new TimeSpan(0, 0, 2)));
+                    MyImage1.BeginAnimation(UIElement.OpacityProperty, daOut);
                 }
             }
             else
